@@ -1,0 +1,30 @@
+using System.Reflection;
+using System.Runtime.Intrinsics.X86;
+using System.Windows;
+using System.Windows.Controls;
+
+
+
+namespace GardeVio
+{
+    /// <summary>
+    /// Interaction logic for MainWindow.xaml
+    /// </summary>
+    public partial class MainWindow : Window
+    {
+        public MainWindow()
+        {
+            InitializeComponent();
+
+            var version = Assembly.GetExecutingAssembly().GetName().Version;
+            VersionLabel.Text = version is null ? string.Empty : $"v{version.ToString(3)}";
+
+            // Mark the title when running with --dev
+            if (App.UseDevUrl)
+            {
+                Title = "GardeVio DEV";
+            }
+
+        }
+    }
+}
