@@ -2,6 +2,7 @@ using System.Reflection;
 using System.Runtime.Intrinsics.X86;
 using System.Windows;
 using System.Windows.Controls;
+using GardeVio.ViewModels;
 
 
 
@@ -15,6 +16,7 @@ namespace GardeVio
         public MainWindow()
         {
             InitializeComponent();
+            DataContext = new MainViewModel();
 
             var version = Assembly.GetExecutingAssembly().GetName().Version;
             VersionLabel.Text = version is null ? string.Empty : $"v{version.ToString(3)}";
