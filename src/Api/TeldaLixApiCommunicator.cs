@@ -82,7 +82,6 @@ public class TeldaLixApiCommunicator : IDisposable
     {
         if (_ownsHttpClient)
             _httpClient.Dispose();
-        GC.SuppressFinalize(this);
     }
 
     private sealed record ApiReply<T>(bool Success, string? Message, T? Data);

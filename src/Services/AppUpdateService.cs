@@ -29,7 +29,7 @@ public class AppUpdateService
             check.LatestVersion = latest;
             check.DownloadUrl = manifest.DownloadUrl;
             check.ReleaseNotes = manifest.ReleaseNotes;
-            check.IsUpdateAvailable = Normalize(latest) > Normalize(currentVersion);
+            check.IsUpdateAvailable = latest > currentVersion;
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException or NotSupportedException)
         {
@@ -43,10 +43,6 @@ public class AppUpdateService
     {
         Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
     }
-
-    /// <summary>Missing parts count as 0, so "1.2" equals "1.2.0.0".</summary>
-    private static Version Normalize(Version v) =>
-        new(v.Major, v.Minor, Math.Max(v.Build, 0), Math.Max(v.Revision, 0));
 
     private sealed record UpdateManifest(string? Version, string? DownloadUrl, string? ReleaseNotes);
 }

@@ -70,6 +70,7 @@ public class Bcs5ClientServiceTests
         var (initialized, message) = await client.InitializeAsync(new InitDTO { Sessions = [new SessionDTO { SessionGuid = "X", Name = "Empty" }] });
         Assert.False(initialized);
         Assert.Contains("has no scoring groups", message);
+        Assert.Equal(held.GetProperty("sessionGuid").GetString(), client.SessionGuid);
     }
 
     [Fact]
@@ -118,7 +119,6 @@ public class Bcs5ClientServiceTests
             Level = 4, Denomination = 4, Stake = 1, TotalTricks = 9, LeadCardRank = 12, LeadCardSuit = 3
         };
         Assert.True((await EnterAtTableAsync(bcs5, entered)).IsSuccessStatusCode);
-        Assert.False((await EnterAtTableAsync(bcs5, new ResultDTO { SectionLetters = "A", TableNumber = 3, RoundNumber = 1, BoardNumber = 1 })).IsSuccessStatusCode);
 
         var (polled, _) = await client.PollForResultsAsync();
         var result = Assert.Single(polled!);

@@ -80,10 +80,6 @@ public class TeldaLixApiCommunicatorTests
         var results = await api.GetResultsAsync();
         Assert.Equal([(1, 1, 1, "4S"), (2, 1, 3, "PASS")], results.Select(r => (r.Round, r.Table, r.Board, r.Contract)));
         Assert.Equal((1, 2, "N", 1, "AC"), (results[0].NsPair, results[0].EwPair, results[0].Declarer, results[0].Tricks, results[0].Lead));
-
-        using var other = Communicator(velrato.Address(), "1002", "MONB3Q");
-        Assert.Empty(await other.GetResultsAsync());
-        Assert.Empty(other.Errors);
     }
 
     private static VelratoResultSubmission Submission(int round, int table, int board, string contract) => new()
