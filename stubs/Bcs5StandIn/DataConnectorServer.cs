@@ -107,7 +107,7 @@ internal sealed class HeldEvent
     /// <summary>A refusal when a DTO names another session than the one held; null when all is well.</summary>
     public IResult? Refuse(IEnumerable<string?> sessionGuids)
     {
-        var other = sessionGuids.FirstOrDefault(g => SessionGuid == null || g != SessionGuid);
+        var other = sessionGuids.FirstOrDefault(g => g != SessionGuid);
         return SessionGuid == null || other != null
             ? DataConnectorServer.Reply($"Session '{other}' is not held", 409)
             : null;
