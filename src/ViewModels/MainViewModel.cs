@@ -590,9 +590,8 @@ public partial class MainViewModel : ObservableObject
         if (_pollingTimer != null)
             return;
 
-        // Resets the in-progress flag in case a previous timer was dropped mid-poll by
-        // StopPolling.
-        _isPollingInProgress = false;
+        // The in-progress flag is left as it is: a poll from a timer dropped by StopPolling clears
+        // it when it ends, and until then the new timer's ticks wait for it.
         _pollingTimer = new System.Windows.Threading.DispatcherTimer
         {
             Interval = TimeSpan.FromSeconds(5) // Poll every 5 seconds
@@ -652,6 +651,7 @@ public partial class MainViewModel : ObservableObject
         if (!IsBcs5Initialized)
             return;
 
+        var timer = _pollingTimer;
         try
         {
             var (results, pollMessage) = await Task.Run(() => Bcs5Client.PollForResultsAsync());
@@ -690,6 +690,10 @@ public partial class MainViewModel : ObservableObject
                     StatusColor = "Orange";
                     var (reconnected, reconnectMessage) = await Task.Run(() => Bcs5Client.ContinueAsync());
                     Log($"Auto reconnect: {reconnectMessage}");
+
+                    // Stop or Reset ran while the reconnect was awaited; the state they set stands.
+                    if (_pollingTimer != timer)
+                        return;
 
                     if (reconnected)
                     {

@@ -455,13 +455,13 @@ public partial class SectionViewModel : ObservableObject
                 {
                     accepted = response.Accepted;
 
-                    // Every sendable result is marked submitted whenever the batch gets any
-                    // response, even if VELRATO accepted fewer than were sent. This loop must skip
-                    // the same results the building loop skipped, so both use the same two
+                    // Sendable results are marked submitted only when VELRATO accepted all that
+                    // were sent; the response does not say which were rejected. This loop must
+                    // skip the same results the building loop skipped, so both use the same two
                     // conditions.
                     foreach (var result in sectionResults)
                     {
-                        if (result.IsDeleted || !DataTransformer.IsResultLevelSupportedForApi(result.Level))
+                        if (accepted < submissions.Count || result.IsDeleted || !DataTransformer.IsResultLevelSupportedForApi(result.Level))
                             continue;
 
                         var key = $"{result.SectionLetters}_{result.TableNumber}_{result.RoundNumber}_{result.BoardNumber}";
@@ -580,8 +580,9 @@ public partial class SectionViewModel : ObservableObject
                 {
                     var key = $"{SectionLetter}_{velratoResult.Table}_{velratoResult.Round}_{velratoResult.Board}";
                     _submittedResults.Add(key);
-                    // An entry in _erasedResults is left as it is, so a later deletion of a board
-                    // pulled here could be seen as already reported.
+                    // An earlier erase mark is cleared, so a later deletion of a board pulled here
+                    // is reported again.
+                    _erasedResults.Remove(key);
                     _submittedResultSignatures[key] = BuildRetrievedSignature(velratoResult);
                 }
 
