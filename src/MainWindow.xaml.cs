@@ -1,7 +1,5 @@
 using System.Reflection;
-using System.Runtime.Intrinsics.X86;
 using System.Windows;
-using System.Windows.Controls;
 using GardeVio.ViewModels;
 
 

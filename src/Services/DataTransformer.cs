@@ -1,13 +1,12 @@
 using GardeVio.Api;
 using BridgeSystems.Bridgemate.DataConnectorClasses.SharedDTO;
 using NLog;
-using NLogManager = NLog.LogManager;
 
 namespace GardeVio.Services;
 
 public static class DataTransformer
 {
-    private static readonly Logger Logger = NLogManager.GetCurrentClassLogger();
+    private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
     /// <summary>
     /// Negative levels carry adjusted scores between the terminal and the API.
     /// ConvertResultToSubmission and ConvertRetrievedResultToDto use this table in opposite
