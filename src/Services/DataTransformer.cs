@@ -216,7 +216,7 @@ public static class DataTransformer
             var sectionDtos = new List<SectionDTO>();
             // The group method stays 10 unless any of its sections encodes 40; a single
             // teams-matchpoints section makes the whole group 40.
-            int scoringGroupPoints = 10;
+            int scoringGroupMethod = 10;
 
             foreach (var sec in group)
             {
@@ -225,7 +225,7 @@ public static class DataTransformer
                 int secMethodCode = gameType == 30 && secScoringMethod == "MATCHPOINTS" ? 40 : 10;
                 if (secMethodCode == 40)
                 {
-                    scoringGroupPoints = 40;
+                    scoringGroupMethod = 40;
                 }
 
                 int winners = sec.Movement.Winners ?? 1;
@@ -277,7 +277,7 @@ public static class DataTransformer
                 ScoringGroupNumber = scoringGroupNumber,
                 Name = group.Key,
                 Sections = sectionDtos.ToArray(),
-                ScoringMethod = scoringGroupPoints
+                ScoringMethod = scoringGroupMethod
             });
         }
 

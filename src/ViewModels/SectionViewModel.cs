@@ -331,8 +331,8 @@ public partial class SectionViewModel : ObservableObject
             // Step 7: Send participations
             var participations = DataTransformer.BuildParticipations(_players, _movementData, sessionGuid, SectionLetter);
             _parent.Log($"[{SectionLetter}] Sending participations to BCS5...");
-            var (_, pMsg2) = await Task.Run(() => _parent.Bcs5Client.UpdateParticipationsAsync(participations));
-            _parent.Log($"[{SectionLetter}] {pMsg2}");
+            var (_, partMessage) = await Task.Run(() => _parent.Bcs5Client.UpdateParticipationsAsync(participations));
+            _parent.Log($"[{SectionLetter}] {partMessage}");
 
             // Only player data and movement decide success. A failed participations update is
             // logged but does not stop the section being marked loaded.
@@ -485,13 +485,13 @@ public partial class SectionViewModel : ObservableObject
                 _parent.Log($"[{SectionLetter}] Submitting {erasedSubmissions.Count} erased result(s)...");
                 foreach (var erased in erasedSubmissions)
                 {
-                    var accepted2 = await _apiCommunicator.SubmitErasedResultAsync(erased);
+                    var eraseConfirmed = await _apiCommunicator.SubmitErasedResultAsync(erased);
                     // The key is built from this section's letter. Only results whose
                     // SectionLetters equal SectionLetter reach this point, so it matches the key
                     // built from result.SectionLetters elsewhere.
                     var key = $"{SectionLetter}_{erased.Table}_{erased.Round}_{erased.Board}";
 
-                    if (accepted2)
+                    if (eraseConfirmed)
                     {
                         erasedAccepted++;
                         _erasedResults.Add(key);
@@ -715,13 +715,13 @@ public partial class SectionViewModel : ObservableObject
             }
 
             // Diff players
-            var oldPlayerIds = _players.ToDictionary(p => p.Id);
-            var newPlayerIds = players.ToDictionary(p => p.Id);
+            var oldPlayersById = _players.ToDictionary(p => p.Id);
+            var newPlayersById = players.ToDictionary(p => p.Id);
 
-            var added = players.Where(p => !oldPlayerIds.ContainsKey(p.Id)).ToList();
-            var removed = _players.Where(p => !newPlayerIds.ContainsKey(p.Id)).ToList();
+            var added = players.Where(p => !oldPlayersById.ContainsKey(p.Id)).ToList();
+            var removed = _players.Where(p => !newPlayersById.ContainsKey(p.Id)).ToList();
             var changed = players.Where(p =>
-                oldPlayerIds.TryGetValue(p.Id, out var old) &&
+                oldPlayersById.TryGetValue(p.Id, out var old) &&
                 (old.FirstName != p.FirstName || old.LastName != p.LastName ||
                  old.PairNumber != p.PairNumber || old.Seat != p.Seat)).ToList();
 
@@ -731,7 +731,7 @@ public partial class SectionViewModel : ObservableObject
                 _parent.Log($"  [{SectionLetter}] - Player: {p.FirstName} {p.LastName}");
             foreach (var p in changed)
             {
-                var old = oldPlayerIds[p.Id];
+                var old = oldPlayersById[p.Id];
                 var diffs = new List<string>();
                 if (old.FirstName != p.FirstName || old.LastName != p.LastName)
                     diffs.Add($"name: {old.FirstName} {old.LastName} → {p.FirstName} {p.LastName}");
@@ -824,8 +824,7 @@ public partial class SectionViewModel : ObservableObject
         {
             _parent.Log($"[{SectionLetter}] Refetching hand records...");
 
-            var handRecords = await _apiCommunicator.GetHandRecordsAsync();
-            _handRecords = handRecords;
+            _handRecords = await _apiCommunicator.GetHandRecordsAsync();
 
             // The cache is overwritten even by an empty reply, and then nothing is sent to BCS5.
             if (!_handRecords.Any())
