@@ -242,7 +242,7 @@ public partial class MainViewModel : ObservableObject
                 return;
             }
 
-            // Step 2: Build multi-section InitDTO
+            // Step 3: Build multi-section InitDTO
             StatusMessage = "Building BCS5 initialization data...";
             Log($"Building InitDTO for {readySections.Count} section(s)...");
 
@@ -256,7 +256,7 @@ public partial class MainViewModel : ObservableObject
                 }
             }
 
-            // Step 3: Connect to BCS5
+            // Step 4: Connect to BCS5
             StatusMessage = "Connecting to Bridgemate Data Connector...";
             Log("Connecting to BCS5 Data Connector...");
 
@@ -273,7 +273,7 @@ public partial class MainViewModel : ObservableObject
                 return;
             }
 
-            // Step 4: Initialize with data including hand records
+            // Step 5: Initialize with data including hand records
             StatusMessage = "Initializing BCS5...";
 
             var handRecordCount = initDto.Handrecords?.Length ?? 0;
@@ -300,7 +300,7 @@ public partial class MainViewModel : ObservableObject
                 return;
             }
 
-            // Step 5: Mark BCS5 state and auto-start polling
+            // Step 6: Mark BCS5 state and auto-start polling
             var finallyLoadedSections = validatedSections
                 .Where(s => s.Players.Any() && s.MovementData != null)
                 .ToList();

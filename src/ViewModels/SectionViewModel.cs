@@ -236,7 +236,7 @@ public partial class SectionViewModel : ObservableObject
 
             _parent.Log($"[{SectionLetter}] Loaded: {PlayerCount} players, {RoundCount} rounds, {TableCount} tables");
 
-            // Step 3: Transform and send to BCS5
+            // Step 4: Transform and send to BCS5
             var sessionGuid = _parent.Bcs5Client.SessionGuid;
             // This is worked out before IsLoaded is set. It counts this section through `s ==
             // this`, so a section loading for the first time still gets its own group number.
@@ -249,7 +249,7 @@ public partial class SectionViewModel : ObservableObject
                 SectionLetter,
                 scoringGroupNumber);
 
-            // Step 4: Register section with BCS5 scoring group
+            // Step 5: Register section with BCS5 scoring group
             // Collect ALL loaded sections from ALL events to preserve their data
             _parent.Log($"[{SectionLetter}] Registering new section with BCS5 scoring group...");
             // Scoring groups are rebuilt for every loaded section plus this one, on every load,
@@ -317,18 +317,18 @@ public partial class SectionViewModel : ObservableObject
                 return;
             }
 
-            // Step 5: Send player data (must happen before movement for name resolution)
+            // Step 6: Send player data (must happen before movement for name resolution)
             _parent.Log($"[{SectionLetter}] Sending player data to BCS5...");
             // Player data goes first so that BCS5 can resolve names when the movement arrives.
             var (pSuccess, pMessage) = await Task.Run(() => _parent.Bcs5Client.UpdatePlayerDataAsync(playerData));
             _parent.Log($"[{SectionLetter}] {pMessage}");
 
-            // Step 6: Send movement after player data
+            // Step 7: Send movement after player data
             _parent.Log($"[{SectionLetter}] Sending movement to BCS5...");
             var (mSuccess, mMessage) = await Task.Run(() => _parent.Bcs5Client.UpdateMovementAsync(sectionUpdate));
             _parent.Log($"[{SectionLetter}] {mMessage}");
 
-            // Step 7: Send participations
+            // Step 8: Send participations
             var participations = DataTransformer.BuildParticipations(_players, _movementData, sessionGuid, SectionLetter);
             _parent.Log($"[{SectionLetter}] Sending participations to BCS5...");
             var (_, partMessage) = await Task.Run(() => _parent.Bcs5Client.UpdateParticipationsAsync(participations));
